@@ -45,7 +45,7 @@ namespace Img2CPC
                 }
 
                 if (String.IsNullOrEmpty(cpcDir))
-                    cpcDir = @".\";
+                    cpcDir = ".";
 
                 dumpPalette(cpcDir);
 
@@ -397,7 +397,7 @@ namespace Img2CPC
             string imgDir = Path.GetDirectoryName(imgPath);
 
             if (String.IsNullOrEmpty(imgDir))
-                imgDir = @".\";
+                imgDir = ".";
 
             // The file name may contain wildcards; each match gets its own base name and labels.
             string[] files = Directory.GetFiles(imgDir, imgName);
