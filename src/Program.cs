@@ -706,7 +706,7 @@ namespace Img2CPC
 
             // Masks are computed only when some output uses them; otherwise tColFinal stays 0,
             // which means opaque everywhere.
-            if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites)
+            if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites || _argValues.BackBufferCompiled)
             {
                 t0 = extractTransPixel(bmp, maskBmp, anchoTile, posY, posX, y, x, 0);
                 t1 = extractTransPixel(bmp, maskBmp, anchoTile, posY, posX, y, x, 1);
@@ -717,7 +717,7 @@ namespace Img2CPC
                 p2 = extractPixel(bmp, mappedBmp, anchoTile, posY, posX, y, x, 2);
                 p3 = extractPixel(bmp, mappedBmp, anchoTile, posY, posX, y, x, 3);
 
-                if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites)
+                if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites || _argValues.BackBufferCompiled)
                 {
                     t2 = extractTransPixel(bmp, maskBmp, anchoTile, posY, posX, y, x, 2);
                     t3 = extractTransPixel(bmp, maskBmp, anchoTile, posY, posX, y, x, 3);
@@ -732,7 +732,7 @@ namespace Img2CPC
 
                     bColFinal = combineColData(p0, p1, p2, p3, p4, p5, p6, p7);
 
-                    if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites)
+                    if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites || _argValues.BackBufferCompiled)
                     {
                         t4 = extractTransPixel(bmp, maskBmp, anchoTile, posY, posX, y, x, 4);
                         t5 = extractTransPixel(bmp, maskBmp, anchoTile, posY, posX, y, x, 5);
@@ -746,7 +746,7 @@ namespace Img2CPC
                 {
                     bColFinal = combineColData(p0, p1, p2, p3);
 
-                    if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites)
+                    if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites || _argValues.BackBufferCompiled)
                     {
                         tColFinal = combineColData(t0, t1, t2, t3);
                     }
@@ -756,7 +756,7 @@ namespace Img2CPC
             {
                 bColFinal = combineColData(p0, p1);
 
-                if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites)
+                if (_argValues.GenMasks || _argValues.InterlaceMasks || _argValues.CompiledSprites || _argValues.BackBufferCompiled)
                 {
                     tColFinal = combineColData(t0, t1);
                 }
