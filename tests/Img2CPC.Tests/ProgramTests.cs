@@ -128,8 +128,9 @@ namespace Img2CPC.Tests
 
                 run.Run("/c", "hero.png");
 
-                Assert.Contains("extern void draw_hero(unsigned char *scrAddr);\n#asm\n._draw_hero\n", run.Read("compiled.gfx.h"));
-                Assert.Contains("LD DE,$C050 ; SCREEN WIDTH\nLD A,(HL)\nAND $55\nOR $80\nLD (HL),A\nINC HL\nLD (HL),$4C\nRET\n\n#endasm\n", run.Read("compiled.gfx.h"));
+                string compiled = run.Read("compiled.gfx.h");
+                Assert.Contains("extern void draw_hero(unsigned char *scrAddr);\n#asm\n._draw_hero\n", compiled);
+                Assert.Contains("LD DE,$C050 ; SCREEN WIDTH\nLD A,(HL)\nAND $55\nOR $80\nLD (HL),A\nINC HL\nLD (HL),$4C\nRET\n\n#endasm\n", compiled);
                 Assert.True(run.Has("gfx.h"));
             }
         }
@@ -143,8 +144,9 @@ namespace Img2CPC.Tests
 
                 run.Run("/cbb", "hero.png");
 
-                Assert.Contains("extern void draw_bb_hero(unsigned char *bufferAddr);\n#asm\n._draw_bb_hero\n", run.Read("bb.compiled.gfx.h"));
-                Assert.Contains("LD B,8\nLD A,(HL)\nAND $55\nOR $80\nLD (HL),A\nINC HL\nLD (HL),$4C\nINC HL\nRET\n", run.Read("bb.compiled.gfx.h"));
+                string compiled = run.Read("bb.compiled.gfx.h");
+                Assert.Contains("extern void draw_bb_hero(unsigned char *bufferAddr);\n#asm\n._draw_bb_hero\n", compiled);
+                Assert.Contains("LD B,8\nLD A,(HL)\nAND $55\nOR $80\nLD (HL),A\nINC HL\nLD (HL),$4C\nINC HL\nRET\n", compiled);
                 Assert.False(run.Has("compiled.gfx.h"));
             }
         }
@@ -209,8 +211,9 @@ namespace Img2CPC.Tests
                 Assert.Contains("\ta0_DATA, b0_DATA\n", run.Read("gfx.h"));
 
                 run.Run("/w=2", "--bn=spr", "a.png", "b.png");
-                Assert.Contains("._spr0\ndefb $1, $01\n._spr0_DATA\ndefb $80\n", run.Read("gfx.h"));
-                Assert.Contains("._spr1\ndefb $1, $01\n._spr1_DATA\ndefb $40\n", run.Read("gfx.h"));
+                string gfx = run.Read("gfx.h");
+                Assert.Contains("._spr0\ndefb $1, $01\n._spr0_DATA\ndefb $80\n", gfx);
+                Assert.Contains("._spr1\ndefb $1, $01\n._spr1_DATA\ndefb $40\n", gfx);
             }
         }
 
