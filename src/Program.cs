@@ -549,11 +549,12 @@ namespace Img2CPC
                                     }
                                     else
                                     {
-                                        // On odd rows the byte column is mirrored. For example, a
-                                        // tile 4 bytes wide in mode 0 (anchoTile 8) reads j=0 from
-                                        // column 6.
+                                        // On odd rows the byte column is mirrored over the whole
+                                        // bytes. For example, a tile 4 bytes wide in mode 0
+                                        // (anchoTile 8) reads j=0 from column 6, and one 5 pixels
+                                        // wide (3 bytes) from column 4.
                                         getColorAndMask(imgFinal, mapearImg, maskImg, anchoTile, incrementoModo, y, x,
-                                            i, anchoTile - j - incrementoModo, ref bColFinal, ref tColFinal);
+                                            i, numBytes * incrementoModo - j - incrementoModo, ref bColFinal, ref tColFinal);
                                     }
 
                                     // A zero mask means no transparent pixels, so the byte is
