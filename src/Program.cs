@@ -481,11 +481,17 @@ namespace Img2CPC
                                 maskImg = new Bitmap(anchoTile, altoTile);
                         }
 
+                        // Tiled output adds the running tile counter to the routine and line
+                        // labels too, as it does to the data labels, so each tile's are unique.
+                        string spriteName = baseName;
+                        if (_argValues.TileHeight != -1 || _argValues.TileWidth != -1)
+                            spriteName = baseName + _tileCount;
+
                         if (_argValues.CompiledSprites)
                         {
-                            sbCompSprites.AppendFormat("extern void draw_{0}(unsigned char *scrAddr);\n", baseName);
+                            sbCompSprites.AppendFormat("extern void draw_{0}(unsigned char *scrAddr);\n", spriteName);
                             sbCompSprites.AppendFormat("#asm\n", baseName);
-                            sbCompSprites.AppendFormat("._draw_{0}\n", baseName);
+                            sbCompSprites.AppendFormat("._draw_{0}\n", spriteName);
                             // This fetches the first stack argument, the screen address, into HL
                             // through IX. It sits 2 bytes above the return address.
                             sbCompSprites.AppendLine("LD HL,2");
@@ -504,9 +510,9 @@ namespace Img2CPC
                         }
                         if (_argValues.BackBufferCompiled)
                         {
-                            sbBBCompSprites.AppendFormat("extern void draw_bb_{0}(unsigned char *bufferAddr);\n", baseName);
+                            sbBBCompSprites.AppendFormat("extern void draw_bb_{0}(unsigned char *bufferAddr);\n", spriteName);
                             sbBBCompSprites.AppendFormat("#asm\n", baseName);
-                            sbBBCompSprites.AppendFormat("._draw_bb_{0}\n", baseName);
+                            sbBBCompSprites.AppendFormat("._draw_bb_{0}\n", spriteName);
                             sbBBCompSprites.AppendLine("LD HL,2");
                             sbBBCompSprites.AppendLine("ADD HL,SP");
                             sbBBCompSprites.AppendLine("PUSH HL");
@@ -530,7 +536,7 @@ namespace Img2CPC
                             // named by i+1 to match the "i + 2" jump target emitted for the
                             // previous row.
                             if(_argValues.CompiledSprites && i > 0)
-                                sbCompSprites.AppendFormat("._line_{0}_{1}\n", i+1, baseName);
+                                sbCompSprites.AppendFormat("._line_{0}_{1}\n", i+1, spriteName);
 
                             for (int j = 0; j < anchoTile; j += incrementoModo)
                             {
@@ -581,7 +587,7 @@ namespace Img2CPC
                                             sbCompSprites.AppendLine("LD A,H");
                                             sbCompSprites.AppendLine("ADD B");    //ADD 8
                                             sbCompSprites.AppendLine("LD H,A");
-                                            sbCompSprites.AppendFormat("JR NC, _line_{0}_{1}\n", i + 2, baseName);
+                                            sbCompSprites.AppendFormat("JR NC, _line_{0}_{1}\n", i + 2, spriteName);
                                             sbCompSprites.AppendLine("ADD HL,DE");
                                         }
                                     }

@@ -132,6 +132,16 @@ namespace Img2CPC.Tests
                 Assert.Contains("extern void draw_hero(unsigned char *scrAddr);\n#asm\n._draw_hero\n", compiled);
                 Assert.Contains("LD DE,$C050 ; SCREEN WIDTH\nLD A,(HL)\nAND $55\nOR $80\nLD (HL),A\nINC HL\nLD (HL),$4C\nRET\n\n#endasm\n", compiled);
                 Assert.True(run.Has("gfx.h"));
+
+                // A tile that ends inside a byte goes back over its whole bytes on the odd row
+                // (the data row is $C8, $4C, $80), and each tile gets its own routine and labels.
+                run.Draw("wide.png", 7, 1, 2, 3, 1, 2, 3, 1, 3, 1, 2, 3, 1, 2, 3);
+
+                run.Run("/c", "/w=5", "wide.png");
+
+                compiled = run.Read("compiled.gfx.h");
+                Assert.Contains("._line_2_wide0\nLD A,(HL)\nAND $55\nOR $80\nLD (HL),A\nDEC HL\nLD (HL),$4C\nDEC HL\nLD (HL),$C8\nRET\n", compiled);
+                Assert.Contains("extern void draw_wide1(unsigned char *scrAddr);\n#asm\n._draw_wide1\n", compiled);
             }
         }
 
