@@ -418,9 +418,14 @@ namespace Img2CPC
 
         private static void generateAsm(string cpcDir, string file, string cpcImgPath, string baseName)
         {
+            Bitmap imgFinal = null;
+            // What an image that fails midway added to the shared output is dropped in the catch,
+            // so no extern, tile name or routine is left without its data.
+            int externDefsLength = sbExternDefs.Length, tileNamesLength = sbTileNames.Length, maskNamesLength = sbMaskNames.Length;
+            int compSpritesLength = sbCompSprites.Length, bbCompSpritesLength = sbBBCompSprites.Length;
+
             try
             {
-                Bitmap imgFinal;
                 Bitmap mapearImg = null;
                 Bitmap maskImg = null;
                 int anchoImg, altoImg;
@@ -696,6 +701,17 @@ namespace Img2CPC
                 Console.WriteLine("Couldn't process image \"{0}\". Error:\n{1}", 
                                     file, 
                                     e.ToString());
+
+                sbExternDefs.Length = externDefsLength;
+                sbTileNames.Length = tileNamesLength;
+                sbMaskNames.Length = maskNamesLength;
+                sbCompSprites.Length = compSpritesLength;
+                sbBBCompSprites.Length = bbCompSpritesLength;
+            }
+            finally
+            {
+                if (imgFinal != null)
+                    imgFinal.Dispose();
             }
         }
 
