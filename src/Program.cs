@@ -406,7 +406,7 @@ namespace Img2CPC
             {
                 Console.WriteLine(file);
 
-                string cpcImgPath = String.Format("{0}.h", Path.GetFileNameWithoutExtension(file));;
+                string cpcImgPath = String.Format("{0}.h", Path.GetFileNameWithoutExtension(file));
                 cpcImgPath = Path.Combine(imgDir, cpcImgPath);
 
                 // Spaces would break asm labels and C identifiers, so they become underscores.
