@@ -4,13 +4,13 @@ using Xunit;
 
 namespace Img2CPC.Tests
 {
-    // Each test runs Img2CPC.exe on images it draws; the numbers are those of shared/JOBS.md.
+    // Each test runs Img2CPC.exe on images it draws.
     public class ProgramTests
     {
-        #region One test a job
+        #region One test per feature
 
         [Fact]
-        public void Job1_ConvertsEachImageFound()
+        public void ConvertsEachImageFound()
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -35,7 +35,7 @@ namespace Img2CPC.Tests
         [InlineData("0", "defb $4, $01\n._row_DATA\ndefb $84, $D8, $48, $44\n")]
         [InlineData("1", "defb $2, $01\n._row_DATA\ndefb $A6, $59\n")]
         [InlineData("2", "defb $1, $01\n._row_DATA\ndefb $A5\n")]
-        public void Job2_PacksPixelsForTheMode(string mode, string expected)
+        public void PacksPixelsForTheMode(string mode, string expected)
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -51,7 +51,7 @@ namespace Img2CPC.Tests
         }
 
         [Fact]
-        public void Job3_CutsTilesWithShortLastRowAndColumn()
+        public void CutsTilesWithShortLastRowAndColumn()
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -72,7 +72,7 @@ namespace Img2CPC.Tests
         [InlineData("0", "defb $2, $01\n._spot_MASK_DATA\ndefb $55, $55\n")]
         [InlineData("1", "defb $1, $01\n._spot_MASK_DATA\ndefb $55\n")]
         [InlineData("2", "defb $1, $01\n._spot_MASK_DATA\ndefb $7F\n")]
-        public void Job4_MasksTransparentAndPaddingPixels(string mode, string expected)
+        public void MasksTransparentAndPaddingPixels(string mode, string expected)
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -88,7 +88,7 @@ namespace Img2CPC.Tests
         }
 
         [Fact]
-        public void Job5_InterlacesEachMaskByteBeforeItsSpriteByte()
+        public void InterlacesEachMaskByteBeforeItsSpriteByte()
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -104,7 +104,7 @@ namespace Img2CPC.Tests
         }
 
         [Fact]
-        public void Job6_WritesTheFlipTableBeforeTheImages()
+        public void WritesTheFlipTableBeforeTheImages()
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -120,7 +120,7 @@ namespace Img2CPC.Tests
         }
 
         [Fact]
-        public void Job7_CompilesASpriteRoutine()
+        public void CompilesASpriteRoutine()
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -146,7 +146,7 @@ namespace Img2CPC.Tests
         }
 
         [Fact]
-        public void Job8_CompilesABackBufferRoutineWithMasks()
+        public void CompilesABackBufferRoutineWithMasks()
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -162,7 +162,7 @@ namespace Img2CPC.Tests
         }
 
         [Fact]
-        public void Job9_SavesPreviewsBesideTheImage()
+        public void SavesPreviewsBesideTheImage()
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -188,7 +188,7 @@ namespace Img2CPC.Tests
         }
 
         [Fact]
-        public void Job10_TakesThePaletteAndTransparentPenFromTheConfig()
+        public void TakesThePaletteAndTransparentPenFromTheConfig()
         {
             using (Img2CPCRun run = new Img2CPCRun())
             {
@@ -207,7 +207,7 @@ namespace Img2CPC.Tests
 
         #endregion
 
-        #region The rules under the jobs
+        #region Rules and errors
 
         [Fact]
         public void TileNumbersRunAcrossFilesOnlyUnderABaseName()
